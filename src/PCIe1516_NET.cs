@@ -29,7 +29,7 @@ namespace PCIe1516_NET
         public static extern short i_PCIe1516_GetBoardInformation(
           byte          b_BoardIndex,
           uint          dw_IdentifierStringSize,
-          out byte[]    pc_Identifier,
+          byte[]        pc_Identifier,
           out uint      pdw_UINumber,
           out uint      pdw_DeviceNumber,
           out uint      pdw_BusNumber,
@@ -46,7 +46,7 @@ namespace PCIe1516_NET
 
         [DllImport("PCIe1516.dll", EntryPoint="i_PCIe1516_OpenBoardViaIdentifier")]
         public static extern short i_PCIe1516_OpenBoardViaIdentifier(
-            out byte[] pc_Identifier,
+            byte[] pc_Identifier,
             out IntPtr ph_DeviceHandle);
 
         [DllImport("PCIe1516.dll", EntryPoint="i_PCIe1516_CloseBoard")]

@@ -201,12 +201,62 @@ short i_PCIe1516_OpenBoardViaIndex(unsigned char b_BoardIndex, void **ph_DeviceH
     return Leave();
 }
 
+short i_PCIe1516_GetBoardInformation(unsigned char b_BoardIndex, unsigned int dw_IdentifierStringSize,
+                                      char *pc_Identifier, unsigned int *pdw_UINumber,
+                                      unsigned int *pdw_DeviceNumber, unsigned int *pdw_BusNumber,
+                                      unsigned int *pdw_BaseAddress0, unsigned int *pdw_BaseAddress1,
+                                      unsigned int *pdw_BaseAddress2, unsigned int *pdw_BaseAddress3,
+                                      unsigned char *pb_Interrupt)
+{
+    unsigned int base = 0xF7000000u + 0x100000u * b_BoardIndex;
+    if (b_BoardIndex >= NBR_OF_BOARDS
+        || snprintf(pc_Identifier, dw_IdentifierStringSize, "PCIe1516-%d", b_BoardIndex) >= (int)dw_IdentifierStringSize)
+        return 1;
+    *pdw_UINumber = 1 + b_BoardIndex;
+    *pdw_DeviceNumber = b_BoardIndex;
+    *pdw_BusNumber = 3 + b_BoardIndex;
+    *pdw_BaseAddress0 = base;
+    *pdw_BaseAddress1 = base + 0x1000;
+    *pdw_BaseAddress2 = base + 0x2000;
+    *pdw_BaseAddress3 = base + 0x3000;
+    *pb_Interrupt = (unsigned char)(16 + b_BoardIndex);
+    return 0;
+}
+
+short i_PCIe1516_OpenBoardViaIdentifier(const char *pc_Identifier, void **ph_DeviceHandle)
+{
+    char identifier[16];
+    unsigned char i;
+    for (i = 0; i < NBR_OF_BOARDS; i++)
+    {
+        snprintf(identifier, sizeof identifier, "PCIe1516-%d", i);
+        if (strcmp(pc_Identifier, identifier) == 0)
+            return i_PCIe1516_OpenBoardViaIndex(i, ph_DeviceHandle);
+    }
+    return 1;
+}
+
 short i_PCIe1516_CloseBoard(void *h_DeviceHandle)
 {
     Handle *handle = Enter(h_DeviceHandle);
     if (handle == NULL)
         return 1;
     handle->id = 0;
+    return Leave();
+}
+
+short i_PCIe1516_GetDLLVersion(int *pdw_Version)
+{
+    *pdw_Version = 0x00010000;
+    return 0;
+}
+
+short i_PCIe1516_GetDeviceDriverVersion(void *h_DeviceHandle, int *pdw_Version)
+{
+    Handle *handle = Enter(h_DeviceHandle);
+    if (handle == NULL)
+        return 1;
+    *pdw_Version = 0x00010000;
     return Leave();
 }
 

@@ -1,4 +1,6 @@
+using System;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -126,6 +128,28 @@ namespace PCIe1516_NET.Tests
 
             Assert.NotEqual(0, board.Set1DigitalOutputOn(8));
             Assert.Contains("channel", board.GetLastError());
+        }
+
+        [Fact]
+        public void IdentifiesBoardsAndOpensOneByItsIdentifier()
+        {
+            byte[] first = new byte[64], second = new byte[64];
+            uint ui, device, bus, base0, base1, base2, base3, firstBase;
+            byte interrupt;
+            IntPtr handle;
+
+            Assert.Equal(0, DllImport.i_PCIe1516_GetBoardInformation(0, 64, first, out ui, out device, out bus, out firstBase, out base1, out base2, out base3, out interrupt));
+            Assert.Equal(0, DllImport.i_PCIe1516_GetBoardInformation(1, 64, second, out ui, out device, out bus, out base0, out base1, out base2, out base3, out interrupt));
+            Assert.NotEqual(firstBase, base0);
+            Assert.Equal("PCIe1516-1", Encoding.ASCII.GetString(second).TrimEnd('\0'));
+
+            Assert.Equal(0, DllImport.i_PCIe1516_OpenBoardViaIdentifier(second, out handle));
+            Assert.Equal(0, DllImport.i_PCIe1516_GetDeviceDriverVersion(handle, out int version));
+            Assert.Equal(0, DllImport.i_PCIe1516_CloseBoard(handle));
+            Assert.NotEqual(0, DllImport.i_PCIe1516_GetDeviceDriverVersion(handle, out version));
+
+            Assert.NotEqual(0, DllImport.i_PCIe1516_OpenBoardViaIdentifier(Encoding.ASCII.GetBytes("PCIe1516-7\0"), out handle));
+            Assert.NotEqual(0, DllImport.i_PCIe1516_GetBoardInformation(0, 4, new byte[4], out ui, out device, out bus, out base0, out base1, out base2, out base3, out interrupt));
         }
     }
 }
