@@ -155,21 +155,22 @@ static short SetOutputs(Handle *handle, unsigned char bits, int on)
     return Leave();
 }
 
-/* The bits of a channel, or of a port's mask; 0 with the failure kept when out of range. */
+/* The bit of a channel; 0, with the failure kept and the lock released, when out of range. */
 static unsigned char ChannelBits(Handle *handle, unsigned char channel)
 {
-    if (channel > 7)
-        return Fail(handle, "channel out of range (0-7)"), 0;
-    return (unsigned char)(1 << channel);
+    if (channel <= 7)
+        return (unsigned char)(1 << channel);
+    Fail(handle, "channel out of range (0-7)");
+    return 0;
 }
 
+/* 1 for a port and mask in range; else 0, with the failure kept and the lock released. */
 static int PortOk(Handle *handle, unsigned char port, unsigned char mask)
 {
-    if (port > 1)
-        return Fail(handle, "port out of range (0-1)"), 0;
-    if (mask > 0xF)
-        return Fail(handle, "port mask out of range (0-0xF)"), 0;
-    return 1;
+    if (port <= 1 && mask <= 0xF)
+        return 1;
+    Fail(handle, port > 1 ? "port out of range (0-1)" : "port mask out of range (0-0xF)");
+    return 0;
 }
 
 /*

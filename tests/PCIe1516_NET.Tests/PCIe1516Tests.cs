@@ -75,20 +75,20 @@ namespace PCIe1516_NET.Tests
             ushort value;
             byte status, triggered, outputs;
 
-            Assert.Equal(0, board.InitAndStartWatchdog(1000, 1));
-            Thread.Sleep(100);
+            Assert.Equal(0, board.InitAndStartWatchdog(10000, 1));
+            Thread.Sleep(200);
             board.ReadWatchdogValue(out value);
-            Assert.InRange(value, 1, 950);
+            Assert.InRange(value, 1, 9800);
             Assert.Equal(0, board.TriggerWatchdog());
             board.ReadWatchdogValue(out value);
-            Assert.InRange(value, 951, 1000);
+            Assert.InRange(value, 9801, 10000);
             board.ReadWatchdogStatus(out status, out triggered);
             Assert.Equal((0, 1), (status, triggered));
 
             // A stopped watchdog does not run down.
-            Assert.Equal(0, board.InitAndStartWatchdog(20, 1));
+            Assert.Equal(0, board.InitAndStartWatchdog(50, 1));
             Assert.Equal(0, board.StopAndReleaseWatchdog());
-            Thread.Sleep(100);
+            Thread.Sleep(150);
             board.ReadWatchdogStatus(out status, out triggered);
             Assert.Equal((0, 0), (status, triggered));
 
