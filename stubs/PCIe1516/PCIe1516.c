@@ -287,7 +287,8 @@ short i_PCIe1516_ResetBoardIntRoutine(void *h_DeviceHandle)
 /*
  * BOARD DIGITAL INPUTS
  */
-short i_PCIe1516_Read1DigitalInput(void *deviceHandle, unsigned char channel, unsigned char *value)
+/* Reads a board's inputs, or its outputs, as 1 channel, a port of 4 or all 8. */
+static short Read1(void *deviceHandle, unsigned char channel, unsigned char *value, int outputs)
 {
     Handle *handle = Enter(deviceHandle);
     unsigned char bits;
@@ -295,28 +296,43 @@ short i_PCIe1516_Read1DigitalInput(void *deviceHandle, unsigned char channel, un
         return 1;
     if ((bits = ChannelBits(handle, channel)) == 0)
         return 1;
-    *value = (boards[handle->board].inputs & bits) != 0;
+    *value = ((outputs ? boards[handle->board].outputs : boards[handle->board].inputs) & bits) != 0;
     return Leave();
 }
 
-short i_PCIe1516_Read4DigitalInputs(void *deviceHandle, unsigned char port, unsigned char *value)
+static short Read4(void *deviceHandle, unsigned char port, unsigned char *value, int outputs)
 {
     Handle *handle = Enter(deviceHandle);
     if (handle == NULL)
         return 1;
     if (!PortOk(handle, port, 0))
         return 1;
-    *value = (boards[handle->board].inputs >> (4 * port)) & 0xF;
+    *value = ((outputs ? boards[handle->board].outputs : boards[handle->board].inputs) >> (4 * port)) & 0xF;
     return Leave();
 }
 
-short i_PCIe1516_Read8DigitalInputs(void *deviceHandle, unsigned char *value)
+static short Read8(void *deviceHandle, unsigned char *value, int outputs)
 {
     Handle *handle = Enter(deviceHandle);
     if (handle == NULL)
         return 1;
-    *value = boards[handle->board].inputs;
+    *value = outputs ? boards[handle->board].outputs : boards[handle->board].inputs;
     return Leave();
+}
+
+short i_PCIe1516_Read1DigitalInput(void *deviceHandle, unsigned char channel, unsigned char *value)
+{
+    return Read1(deviceHandle, channel, value, 0);
+}
+
+short i_PCIe1516_Read4DigitalInputs(void *deviceHandle, unsigned char port, unsigned char *value)
+{
+    return Read4(deviceHandle, port, value, 0);
+}
+
+short i_PCIe1516_Read8DigitalInputs(void *deviceHandle, unsigned char *value)
+{
+    return Read8(deviceHandle, value, 0);
 }
 
 /*
@@ -411,34 +427,17 @@ short i_PCIe1516_SetAllDigitalOutputs(void *deviceHandle, unsigned char mask)
 
 short i_PCIe1516_Get1DigitalOutputStatus(void *deviceHandle, unsigned char channel, unsigned char *status)
 {
-    Handle *handle = Enter(deviceHandle);
-    unsigned char bits;
-    if (handle == NULL)
-        return 1;
-    if ((bits = ChannelBits(handle, channel)) == 0)
-        return 1;
-    *status = (boards[handle->board].outputs & bits) != 0;
-    return Leave();
+    return Read1(deviceHandle, channel, status, 1);
 }
 
 short i_PCIe1516_Get4DigitalOutputStatus(void *deviceHandle, unsigned char port, unsigned char *status)
 {
-    Handle *handle = Enter(deviceHandle);
-    if (handle == NULL)
-        return 1;
-    if (!PortOk(handle, port, 0))
-        return 1;
-    *status = (boards[handle->board].outputs >> (4 * port)) & 0xF;
-    return Leave();
+    return Read4(deviceHandle, port, status, 1);
 }
 
 short i_PCIe1516_Get8DigitalOutputsStatus(void *deviceHandle, unsigned char *status)
 {
-    Handle *handle = Enter(deviceHandle);
-    if (handle == NULL)
-        return 1;
-    *status = boards[handle->board].outputs;
-    return Leave();
+    return Read8(deviceHandle, status, 1);
 }
 
 /*
