@@ -13,6 +13,8 @@
 
 #define NBR_OF_BOARDS 2
 #define MAX_HANDLES 256
+#define IDENTIFIER_FORMAT "PCIe1516-%d" /* a board's identifier, from its index */
+#define VERSION 0x00010000
 
 typedef void (*InterruptRoutine)(void *handle, unsigned char overflow, unsigned int source,
                                  unsigned int mask, void *args, unsigned int argsSize);
@@ -211,7 +213,7 @@ short i_PCIe1516_GetBoardInformation(unsigned char b_BoardIndex, unsigned int dw
 {
     unsigned int base = 0xF7000000u + 0x100000u * b_BoardIndex;
     if (b_BoardIndex >= NBR_OF_BOARDS
-        || snprintf(pc_Identifier, dw_IdentifierStringSize, "PCIe1516-%d", b_BoardIndex) >= (int)dw_IdentifierStringSize)
+        || snprintf(pc_Identifier, dw_IdentifierStringSize, IDENTIFIER_FORMAT, b_BoardIndex) >= (int)dw_IdentifierStringSize)
         return 1;
     *pdw_UINumber = 1 + b_BoardIndex;
     *pdw_DeviceNumber = b_BoardIndex;
@@ -230,7 +232,7 @@ short i_PCIe1516_OpenBoardViaIdentifier(const char *pc_Identifier, void **ph_Dev
     unsigned char i;
     for (i = 0; i < NBR_OF_BOARDS; i++)
     {
-        snprintf(identifier, sizeof identifier, "PCIe1516-%d", i);
+        snprintf(identifier, sizeof identifier, IDENTIFIER_FORMAT, i);
         if (strcmp(pc_Identifier, identifier) == 0)
             return i_PCIe1516_OpenBoardViaIndex(i, ph_DeviceHandle);
     }
@@ -248,7 +250,7 @@ short i_PCIe1516_CloseBoard(void *h_DeviceHandle)
 
 short i_PCIe1516_GetDLLVersion(int *pdw_Version)
 {
-    *pdw_Version = 0x00010000;
+    *pdw_Version = VERSION;
     return 0;
 }
 
@@ -257,7 +259,7 @@ short i_PCIe1516_GetDeviceDriverVersion(void *h_DeviceHandle, int *pdw_Version)
     Handle *handle = Enter(h_DeviceHandle);
     if (handle == NULL)
         return 1;
-    *pdw_Version = 0x00010000;
+    *pdw_Version = VERSION;
     return Leave();
 }
 
